@@ -1,0 +1,11 @@
+namespace Planovac.Jobs
+{
+    class JednorazovaAkce : Akce
+    {
+        public override bool Opakovat()
+        {
+            return false;
+        }
+
+    }
+}

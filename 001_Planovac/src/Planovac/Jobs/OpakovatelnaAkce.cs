@@ -1,0 +1,10 @@
+namespace Planovac.Jobs
+{
+    class OpakovatelnaAkce : Akce
+    {
+        public override bool Opakovat()
+        {
+            return true;
+        }
+    }
+}

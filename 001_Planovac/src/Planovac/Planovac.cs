@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Planovac.Jobs;
+
+namespace Planovac
+{
+   
+
+    public class Planovac
+    {
+        public void InitSheduler()
+        {
+          Test();
+        }
+        public void Test()
+        {
+        }
+        public void odeber(string nazev)
+        {
+            PlanovacManager.Instance.OdeberAkci( nazev);
+            
+        }
+        
+        public static void TestHandler()
+        {
+
+            Console.WriteLine("TEST5");
+        }
+        public static void TestHandler2()
+        {
+
+            Console.WriteLine("TEST10");
+        }
+
+    }
+
+    public class PlanovacManager
+    {
+        private static PlanovacManager _instance = new PlanovacManager();
+        public static PlanovacManager Instance { get { return _instance; } }
+
+        private List<Akce> List = new List<Akce>();
+        private readonly object Zamek = new object();
+        private System.Threading.Thread Vlakno;
+
+        private bool Prerusit;
+
+        private PlanovacManager() { Vlakno = new System.Threading.Thread(StartPlanovace); }
+        public void PridejAkci(Delegate deleg, IntervalPlanovace interval, DateTime zacatek, int id, object[] parametry)
+        {
+            Akce http;
+            if (interval == IntervalPlanovace.Jednorazove)
+            {
+                http = new JednorazovaAkce { ID = id, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+            }
+            else
+            {
+                http = new OpakovatelnaAkce { ID = id, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+            };
+            NovaAkce(http);
+          
+
+        }
+
+        private void NovaAkce(Akce akce)
+        {
+            lock (Zamek)
+            {
+                if (akce.Start <= DateTime.Now)
+                {
+                    ProvedAkci(akce);
+                    return;
+                }
+
+                List.Add(akce);
+                if (!Vlakno.IsAlive)
+                {
+                    if (Vlakno.ThreadState != System.Threading.ThreadState.Unstarted)
+                        Vlakno = new System.Threading.Thread(StartPlanovace);
+                    Vlakno.Start();
+                }
+
+                if (List.Count > 0 && akce.Start < List[0].Start)
+                {
+                    List = List.OrderBy(j => j.Start).ToList();
+                    Prerusit = true;
+                    System.Threading.Monitor.PulseAll(Zamek);
+                }
+                else
+                {
+                    List = List.OrderBy(j => j.Start).ToList();
+                }
+
+
+
+            }
+        }
+        public void OdeberAkci(string name)
+        {
+            lock (Zamek)
+            {
+                if (String.Compare(List[0].Nazev, name, StringComparison.Ordinal) != 0)
+                {
+                    Akce hodnota = List.Single(jo => String.Compare(jo.Nazev, name, StringComparison.Ordinal) == 0);
+                    List.Remove(hodnota);
+                }
+                else
+                {
+                    Prerusit = true;
+                    List.RemoveAt(0);
+                    System.Threading.Monitor.PulseAll(Zamek);
+                }
+                
+            }
+        }
+
+        private long ZiskejInterval(IntervalPlanovace interval, DateTime start)
+        {
+       
+            if (interval == IntervalPlanovace.Testovaci10)
+            {
+                return 10000;
+            }
+            if (interval == IntervalPlanovace.Testovaci5)
+            {
+                return 5000;
+            }
+            
+            long tiky = 86400000;
+            if (interval == IntervalPlanovace.Denni)
+            {
+                return tiky;
+            }
+            if (interval == IntervalPlanovace.Tydenni)
+            {
+                return tiky * 7;
+            }
+            if (interval == IntervalPlanovace.Mesicni)
+            {
+                return tiky * DateTime.DaysInMonth(start.Year, start.Month);
+            }
+
+            return tiky * (DateTime.IsLeapYear(start.Year) ? 366 : 365);
+        }
+
+
+        public void StartPlanovace()
+        {
+            bool PrvniProved = true;
+            while (List.Count > 0)
+            {
+                var cas = List[0].Start - DateTime.Now;
+                lock (Zamek)
+                {
+                    System.Threading.Monitor.Wait(Zamek, cas.TotalSeconds > 0 ? cas : PrvniProved ? TimeSpan.FromMilliseconds(-1) : TimeSpan.Zero);
+                    PrvniProved = List.Count == 0;
+                    if (!PrvniProved)
+                    {
+                        if (!Prerusit)
+                        {
+                            try
+                            {
+                                ProvedAkci();
+                            }
+                            catch (Exception)
+                            {
+                            }
+                           
+                        }
+                        Prerusit = false;
+                    }
+
+                }
+
+            }
+        }
+        private void ProvedAkci(Akce job = null)
+        {
+            if (job == null)
+            {
+                job = List[0];
+                List.RemoveAt(0);
+            }
+            job.ProvedAkci();
+            if (job.Opakovat())
+            {
+                job.Start = job.Start.AddMilliseconds(ZiskejInterval(job.IntervalOpakovani, job.Start));
+                NovaAkce(job);
+            }
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.IO.Ports;
+using SMSManager.SMS;
+
+namespace SMSManager
+{   
+	internal class Program
+	{
+		private static readonly SerialPort Port = new SerialPort("COM9", 9600, Parity.None, 8, StopBits.One);
+		private static void Main()
+		{
+			var logovani = new SmsManager.Logovani(Log);
+			var provedAkci = new SmsManager.PrijataZprava(Proved);
+			var smsManager = new SmsManager(provedAkci, logovani, Port);
+			if (smsManager.Run())
+			{
+				smsManager.OdesliSms("Testovaci zprava 1", "+420123456789");
+			}
+		}
+		
+		public static void Log(string zprava, bool uspesne)
+		{
+			Console.WriteLine(zprava);
+		}
+
+		public static void Proved(string zprava, string telefon)
+		{
+			Console.WriteLine("Příchozí zpráva: " + zprava);
+		}
+	}
+}
