@@ -15,6 +15,8 @@ namespace Planovac
         }
         public void Test()
         {
+            PlanovacManager.Instance.PridejAkci(new Del(TestHandler), IntervalPlanovace.Testovaci5, DateTime.Now.AddSeconds(5), 1, "KontrolaSystemu", null);
+            PlanovacManager.Instance.PridejAkci(new Del(TestHandler2), IntervalPlanovace.Testovaci10, DateTime.Now.AddSeconds(10), 2, "KontrolaSystemu2", null);
         }
         public void odeber(string nazev)
         {
@@ -47,16 +49,16 @@ namespace Planovac
         private bool Prerusit;
 
         private PlanovacManager() { Vlakno = new System.Threading.Thread(StartPlanovace); }
-        public void PridejAkci(Delegate deleg, IntervalPlanovace interval, DateTime zacatek, int id, object[] parametry)
+        public void PridejAkci(Delegate deleg, IntervalPlanovace interval, DateTime zacatek, int id, string nazev, object[] parametry)
         {
             Akce http;
             if (interval == IntervalPlanovace.Jednorazove)
             {
-                http = new JednorazovaAkce { ID = id, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+                http = new JednorazovaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
             }
             else
             {
-                http = new OpakovatelnaAkce { ID = id, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+                http = new OpakovatelnaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
             };
             NovaAkce(http);
           
@@ -151,13 +153,15 @@ namespace Planovac
             while (List.Count > 0)
             {
                 var cas = List[0].Start - DateTime.Now;
+                bool dlouhe = cas.TotalMilliseconds > int.MaxValue; //Monitor.Wait nepocka dele nez Int32.MaxValue ms
+                if (dlouhe) cas = TimeSpan.FromMilliseconds(int.MaxValue);
                 lock (Zamek)
                 {
                     System.Threading.Monitor.Wait(Zamek, cas.TotalSeconds > 0 ? cas : PrvniProved ? TimeSpan.FromMilliseconds(-1) : TimeSpan.Zero);
                     PrvniProved = List.Count == 0;
                     if (!PrvniProved)
                     {
-                        if (!Prerusit)
+                        if (!Prerusit && !dlouhe)
                         {
                             try
                             {
