@@ -6,7 +6,7 @@ namespace SMSManager
 {   
 	internal class Program
 	{
-		private static readonly SerialPort Port = new SerialPort("COM9", 9600, Parity.None, 8, StopBits.One);
+		private static readonly SerialPort Port = new SerialPort(Environment.GetEnvironmentVariable("SMS_PORT") ?? "COM9", 9600, Parity.None, 8, StopBits.One);
 		private static void Main()
 		{
 			var logovani = new SmsManager.Logovani(Log);
@@ -15,6 +15,7 @@ namespace SMSManager
 			if (smsManager.Run())
 			{
 				smsManager.OdesliSms("Testovaci zprava 1", "+420123456789");
+				Console.ReadLine(); //program bezi, dokud uzivatel nestiskne Enter
 			}
 		}
 		
