@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Planovac;
 using Xunit;
@@ -96,6 +97,27 @@ namespace Testy
             new Planovac.Planovac().odeber("prvni");
             Thread.Sleep(1000);
             Assert.Equal(0, _pocet);
+        }
+
+        [Fact]
+        public void Vyjimka_NahlasiSeAOpakovanaAkceZustaneNaplanovana()
+        {
+            var chyby = new StringWriter();
+            var puvodni = Console.Error;
+            Console.SetError(TextWriter.Synchronized(chyby));
+            try
+            {
+                var akce = new Action(() => { Pocitej(); throw new InvalidOperationException("porucha"); });
+                Assert.Throws<TargetInvocationException>(() => PlanovacManager.Instance.PridejAkci(akce, IntervalPlanovace.Testovaci5, DateTime.Now.AddSeconds(-4.7), 1, "chybna", null));
+                Thread.Sleep(700);
+                Assert.Equal(2, _pocet);
+                Assert.Contains("porucha", chyby.ToString());
+                PlanovacManager.Instance.OdeberAkci("chybna");
+            }
+            finally
+            {
+                Console.SetError(puvodni);
+            }
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace Testy
 
         private string Prikaz() { return _modem.ReadTo("\r"); }
         private void Odpovez(string odpoved) { _modem.Write("\r\n" + odpoved + "\r\n"); }
+        private void OdpovezPoCastech(string odpoved, int delka) { _modem.Write("\r\n" + odpoved.Substring(0, delka)); Thread.Sleep(200); _modem.Write(odpoved.Substring(delka) + "\r\n"); }
         private string[] Logy() { lock (_logy) return _logy.ToArray(); }
 
         private SmsManager Spust()
@@ -116,14 +117,15 @@ namespace Testy
         [Theory]
         [InlineData("Ahoj robote", "Ahoj robote")]
         [InlineData("00410068006F006A", "Ahoj")]
+        [InlineData("123456", "123456")]
         public void Prijem_PrecteOhlasiASmazeZpravu(string text, string ocekavany)
         {
             Spust();
-            Odpovez("+CMTI: \"SM\",3");
+            OdpovezPoCastech("+CMTI: \"SM\",3", 3);
             Assert.Equal("AT+CMGR=3", Prikaz());
             _modem.Write("AT+CMGR=3\r");
             Thread.Sleep(200);
-            Odpovez("+CMGR: \"REC UNREAD\",\"+420777888999\",,\"26/12/11,10:20:30+04\"\r\n" + text + "\r\n\r\nOK");
+            OdpovezPoCastech("+CMGR: \"REC UNREAD\",\"+420777888999\",,\"26/12/11,10:20:30+04\"\r\n" + text + "\r\n\r\nOK", 20);
             Assert.Equal("AT+CMGD=3", Prikaz());
             Odpovez("OK");
             Cekej(() => Logy().Length == 2);

@@ -35,6 +35,8 @@ namespace SMSManager
         private TypZpravy _typZravy = TypZpravy.Nenastaven;
 		
         private int _zamek;
+        private readonly object _synchronizace = new object(); //fronty a stav sdili vlakno programu a vlakno portu
+        private string _prijem = "";
         private Sms _zprava;
 	    private string _log;
 		
@@ -70,18 +72,21 @@ namespace SMSManager
 	    public void OdesliSms(string text, string prijemce, bool prioritni = false) //funkce, která posílá modu data ~ pouze textová, režim PDU není implementován.
 	    {
 		    var odesli = new Odeslat {Prioritni = prioritni, Cislo = prijemce, Text = text, Datum = DateTime.Now};
-		    //pokud je zámek v nule, není nic rozpracováno, zprávu lze odeslat hned.
-		    if (_zamek == 0)
+		    lock (_synchronizace)
 		    {
-			    OdchoziZprava(odesli);
-			    return;
+			    //pokud je zámek v nule, není nic rozpracováno, zprávu lze odeslat hned.
+			    if (_zamek == 0)
+			    {
+				    OdchoziZprava(odesli);
+				    return;
+			    }
+			    if (prioritni)
+			    {
+				    _prioritniOdeslani.Enqueue(odesli);
+					return;
+			    }
+			    _odeslani.Enqueue(odesli);
 		    }
-		    if (prioritni)
-		    {
-			    _prioritniOdeslani.Enqueue(odesli);
-				return;
-		    }
-		    _odeslani.Enqueue(odesli);
 	    }
 
 
@@ -252,12 +257,22 @@ namespace SMSManager
 	    public bool KontrolaHex(string ret)
         {
             const string hex = @"\A\b[0-9a-fA-F]+\b\Z";
-            return Regex.IsMatch(ret, hex);
+            return ret.Length % 4 == 0 && Regex.IsMatch(ret, hex); //znak v UCS2 ma vzdy 4 hexa cislice
         }
 
         private void port_DataPrijata(object sender, SerialDataReceivedEventArgs e)
         {
-	        Signal(_port.ReadExisting());
+	        lock (_synchronizace)
+	        {
+		        _prijem += _port.ReadExisting();
+		        //odpoved muze prijit po castech: zpracuje se az cely radek, prectena zprava az s koncovym OK
+		        if (!_prijem.EndsWith("\r") && !_prijem.EndsWith("\n") || _prijem.Contains("+CMGR:") && !_prijem.Contains("\r\n\r\nOK\r\n"))
+		        {
+			        return;
+		        }
+		        Signal(_prijem);
+		        _prijem = "";
+	        }
         }
     }
 }

@@ -150,6 +150,7 @@ namespace Planovac
         public void StartPlanovace()
         {
             bool PrvniProved = true;
+            lock (Zamek) //seznam cte i meni jen ten, kdo drzi zamek
             while (List.Count > 0)
             {
                 var cas = List[0].Start - DateTime.Now;
@@ -167,8 +168,9 @@ namespace Planovac
                             {
                                 ProvedAkci();
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
+                                Console.Error.WriteLine("Akce neprobehla: " + e.GetBaseException().Message);
                             }
                            
                         }
@@ -186,11 +188,17 @@ namespace Planovac
                 job = List[0];
                 List.RemoveAt(0);
             }
-            job.ProvedAkci();
-            if (job.Opakovat())
+            try
             {
-                job.Start = job.Start.AddMilliseconds(ZiskejInterval(job.IntervalOpakovani, job.Start));
-                NovaAkce(job);
+                job.ProvedAkci();
+            }
+            finally //opakovana akce zustane naplanovana, i kdyz selze
+            {
+                if (job.Opakovat())
+                {
+                    job.Start = job.Start.AddMilliseconds(ZiskejInterval(job.IntervalOpakovani, job.Start));
+                    NovaAkce(job);
+                }
             }
         }
     }
