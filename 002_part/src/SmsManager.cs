@@ -266,7 +266,7 @@ namespace SMSManager
 	        {
 		        _prijem += _port.ReadExisting();
 		        //odpoved muze prijit po castech: zpracuje se az cely radek, prectena zprava az s koncovym OK
-		        if (!_prijem.EndsWith("\r") && !_prijem.EndsWith("\n") || _prijem.Contains("+CMGR:") && !_prijem.Contains("\r\n\r\nOK\r\n"))
+		        if (!_prijem.EndsWith("\r") && !_prijem.EndsWith("\n") || _prijem.Contains(PRIJATA + ":") && !_prijem.Contains("\r\n\r\n" + POTVRZENI + "\r\n"))
 		        {
 			        return;
 		        }
