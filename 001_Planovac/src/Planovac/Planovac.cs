@@ -51,16 +51,16 @@ namespace Planovac
         private PlanovacManager() { Vlakno = new System.Threading.Thread(StartPlanovace); }
         public void PridejAkci(Delegate deleg, IntervalPlanovace interval, DateTime zacatek, int id, string nazev, object[] parametry)
         {
-            Akce http;
+            Akce akce;
             if (interval == IntervalPlanovace.Jednorazove)
             {
-                http = new JednorazovaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+                akce = new JednorazovaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
             }
             else
             {
-                http = new OpakovatelnaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
-            };
-            NovaAkce(http);
+                akce = new OpakovatelnaAkce { ID = id, Nazev = nazev, Start = zacatek, Del = deleg, IntervalOpakovani = interval, Parametry = parametry };
+            }
+            NovaAkce(akce);
           
 
         }
@@ -104,7 +104,7 @@ namespace Planovac
             {
                 if (String.Compare(List[0].Nazev, name, StringComparison.Ordinal) != 0)
                 {
-                    Akce hodnota = List.Single(jo => String.Compare(jo.Nazev, name, StringComparison.Ordinal) == 0);
+                    Akce hodnota = List.Single(j => String.Compare(j.Nazev, name, StringComparison.Ordinal) == 0);
                     List.Remove(hodnota);
                 }
                 else
