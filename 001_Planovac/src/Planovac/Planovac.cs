@@ -129,21 +129,21 @@ namespace Planovac
                 return 5000;
             }
             
-            long tiky = 86400000;
+            long den = TimeSpan.MillisecondsPerDay;
             if (interval == IntervalPlanovace.Denni)
             {
-                return tiky;
+                return den;
             }
             if (interval == IntervalPlanovace.Tydenni)
             {
-                return tiky * 7;
+                return den * 7;
             }
             if (interval == IntervalPlanovace.Mesicni)
             {
-                return tiky * DateTime.DaysInMonth(start.Year, start.Month);
+                return den * DateTime.DaysInMonth(start.Year, start.Month);
             }
 
-            return tiky * (DateTime.IsLeapYear(start.Year) ? 366 : 365);
+            return den * (DateTime.IsLeapYear(start.Year) ? 366 : 365);
         }
 
 
