@@ -125,11 +125,11 @@ namespace SMSManager
 		    int index = zprava.IndexOf("\r", StringComparison.Ordinal);
 		    var data = zprava.Substring(0, index).Split(',');
 		    var text = zprava.Substring(index + 1);
-		    if (KontrolaHex(zprava.Substring(index + 1))) //kontrola, že v kódování Hexa
+		    if (KontrolaHex(text)) //kontrola, že v kódování Hexa
 		    {
 			    try
 			    {
-				    byte[] bytes = Enumerable.Range(0, zprava.Substring(index + 1).Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(zprava.Substring(index + 1).Substring(x, 2), 16)).ToArray();
+				    byte[] bytes = Enumerable.Range(0, text.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(text.Substring(x, 2), 16)).ToArray();
 				    text = System.Text.Encoding.BigEndianUnicode.GetString(bytes);
 				}
 				catch { }
@@ -254,10 +254,10 @@ namespace SMSManager
 		    }
 	    }
 
-	    public bool KontrolaHex(string ret)
+	    public bool KontrolaHex(string text)
         {
             const string hex = @"\A\b[0-9a-fA-F]+\b\Z";
-            return ret.Length % 4 == 0 && Regex.IsMatch(ret, hex); //znak v UCS2 ma vzdy 4 hexa cislice
+            return text.Length % 4 == 0 && Regex.IsMatch(text, hex); //znak v UCS2 ma vzdy 4 hexa cislice
         }
 
         private void port_DataPrijata(object sender, SerialDataReceivedEventArgs e)
