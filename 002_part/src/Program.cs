@@ -9,9 +9,7 @@ namespace SMSManager
 		private static readonly SerialPort Port = new SerialPort(Environment.GetEnvironmentVariable("SMS_PORT") ?? "COM9", 9600, Parity.None, 8, StopBits.One);
 		private static void Main()
 		{
-			var logovani = new SmsManager.Logovani(Log);
-			var provedAkci = new SmsManager.PrijataZprava(Proved);
-			var smsManager = new SmsManager(provedAkci, logovani, Port);
+			var smsManager = new SmsManager(Proved, Log, Port);
 			if (smsManager.Run())
 			{
 				smsManager.OdesliSms("Testovaci zprava 1", "+420123456789");
